@@ -360,6 +360,7 @@ namespace NClientSync
             if (null == progress)
             {
                 progress = new NPIMProgress();
+                progress.Init(this, hwndParent);
             }
 
             return progress;

@@ -125,7 +125,11 @@ namespace NClientSync
                 // Failures from Term are ignored so the COM reference is still released.
                 try { Term(); }
                 catch (Exception) { }
-                Marshal.ReleaseComObject(m_taskAccess);
+                // A managed task access is no COM wrapper and has no reference to release.
+                if (Marshal.IsComObject(m_taskAccess))
+                {
+                    Marshal.ReleaseComObject(m_taskAccess);
+                }
             }
 
             m_taskAccess = null;
