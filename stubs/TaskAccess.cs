@@ -129,9 +129,8 @@ namespace TaskAccessLib
                     progress.SetStageValue(stage, step);
                 }
             }
-            File.AppendAllText(LogPath(), hr == S_OK
-                ? DateTime.Now.ToString("s") + " synchronised " + String.Join(", ", categories) + Environment.NewLine
-                : DateTime.Now.ToString("s") + " aborted" + Environment.NewLine);
+            File.AppendAllText(LogPath(), DateTime.Now.ToString("s")
+                + (hr == S_OK ? " synchronised " + String.Join(", ", categories) : " aborted") + Environment.NewLine);
             progress.Term();
             return hr;
         }
