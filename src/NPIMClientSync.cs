@@ -32,6 +32,8 @@ namespace NClientSync
         private long hwndParent = 0;
         private NPIMTaskAccess taskAccess = null;
         private NPIMProgress progress = null;
+        // True from the start of StartSync until its progress object is released.
+        private bool syncRunning = false;
 
         public event OnEventDelegate OnEvent;
 
@@ -73,11 +75,13 @@ namespace NClientSync
         [ComUnregisterFunction()]
         public static void UnregisterCOM(Type t)
         {
-            RegistryKey iclientKey = Registry.LocalMachine.OpenSubKey(@"Software\Nokia\MPlatform\ClientSync", true);
-            if (!object.ReferenceEquals(iclientKey, null))
+            using (RegistryKey iclientKey = Registry.LocalMachine.OpenSubKey(@"Software\Nokia\MPlatform\ClientSync", true))
             {
-                // DeleteSubKeyTree throws if the CLSID key is absent.
-                iclientKey.DeleteSubKeyTree(NPIMCLIENTSYNC_CLSID);
+                if (!object.ReferenceEquals(iclientKey, null))
+                {
+                    // DeleteSubKeyTree throws if the CLSID key is absent.
+                    iclientKey.DeleteSubKeyTree(NPIMCLIENTSYNC_CLSID);
+                }
             }
         }
 
@@ -201,6 +205,7 @@ namespace NClientSync
             // when RunTask succeeded.
             try
             {
+                syncRunning = true;
                 // Stays E_FAIL when no task access could be obtained, which reports a failure.
                 uint hr = HRESULT.E_FAIL;
                 using (new PCSyncThread())
@@ -236,6 +241,7 @@ namespace NClientSync
             }
             finally
             {
+                syncRunning = false;
                 DispatchEventLog(
                     String.Empty, 
                     NPIMCLIENTSYNC_CLSID,
@@ -260,17 +266,20 @@ namespace NClientSync
         }
 
         /// <summary>
-        /// Blocks until the sync tool calls Term or Term2 on the progress object; the aborted event
-        /// is sent only after that.
+        /// During a sync, blocks until the sync tool calls Term or Term2 on the progress object;
+        /// the aborted event is sent only after that. With no sync running it is sent at once.
         /// </summary>
         public void AbortSync()
         {
             CheckConfig();
 
-            // Must be the same progress object passed to RunTask, or the wait never ends.
-            NPIMProgress prog = GetProgress();
-            prog.SetAborted();
-            prog.WaitAbortEvent();
+            if (syncRunning)
+            {
+                // Must be the same progress object passed to RunTask, or the wait never ends.
+                NPIMProgress prog = GetProgress();
+                prog.SetAborted();
+                prog.WaitAbortEvent();
+            }
 
             EMClientSyncDirection endDirection = EMClientSyncDirection.ClientSyncDirection_both;
             EMClientSyncStatus endStatus = EMClientSyncStatus.ClientSyncStatus_succeeded;
@@ -346,7 +355,11 @@ namespace NClientSync
                     else
                     {
                         ExceptionHelper.ProcessUnhandledExceptionLogOnly(exec);
-                        // Dropped so the next call tries again from scratch.
+                        // Released and dropped so the next call tries again from scratch.
+                        if (null != taskAccess)
+                        {
+                            taskAccess.Dispose();
+                        }
                         taskAccess = null;
                     }
                 }
@@ -445,6 +458,7 @@ namespace NClientSync
         private void ClearImpl(bool clearPhoneConfig)
         {
             progress = null;
+            syncRunning = false;
 
             if (null != taskAccess)
             {

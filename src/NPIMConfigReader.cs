@@ -34,6 +34,9 @@ namespace NClientSync
         {
             try
             {
+                // A new document each time: LoadXml empties the one it loads into even when it
+                // fails, and the previous navigator still reads the old one.
+                _document = new XmlDocument();
                 // Clearing the resolver stops the document from fetching external DTDs or entities
                 // while loading.
                 _document.XmlResolver = null;

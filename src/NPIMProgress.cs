@@ -42,12 +42,14 @@ namespace NClientSync
         private AutoResetEvent m_AbortWaitEvent = new AutoResetEvent(false);
 
         /// <summary>
-        /// Resets the abort flag, progress and stage increments so a new sync starts from zero.
+        /// Resets the abort flag and wait, progress and stage increments so a new sync starts from
+        /// zero.
         /// </summary>
         public void Init(NPIMClientSync pimSync, long hwndParent)
         {
             m_pimSync = pimSync;
             m_bAborted = false;
+            m_AbortWaitEvent.Reset();
             m_hwndParent = hwndParent;
             m_dProgress = 0;
             for (int i = 0; i < m_dAdd.Length; i++)

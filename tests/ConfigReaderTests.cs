@@ -34,6 +34,11 @@ namespace NClientSync.Tests
             Assert.False(reader.TryParse("<task-summary><pim-app>"));
             Assert.False(reader.TryParse(null));
             Assert.Empty(reader.GetMimeTypes());
+
+            // A failed parse keeps the summary parsed before it.
+            Assert.True(reader.TryParse(Summary));
+            Assert.False(reader.TryParse("<task-summary><pim-app>"));
+            Assert.Equal(4, reader.GetMimeTypes().Length);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using NClientSync;
 using Xunit;
 
@@ -52,8 +53,14 @@ namespace NClientSync.Tests
             progress.SetAborted();
             Assert.Equal(1, progress.Aborted());
 
+            // Init also forgets a Term of an earlier run, so the next abort waits for its own.
+            progress.Term();
             progress.Init(null, 0);
             Assert.Equal(0, progress.Aborted());
+            Task wait = Task.Run(() => progress.WaitAbortEvent());
+            Assert.False(wait.Wait(500));
+            progress.Term();
+            Assert.True(wait.Wait(5000));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using NClientSync;
 using Nokia.MPlatform.MItems;
 using Nokia.MPlatform.MSynchronizationService;
@@ -146,6 +147,10 @@ namespace NClientSync.Tests
             MItem end = Assert.Single(log.OfType(EMSingleClickSyncEventType.ClientSyncEventType_logs));
             Assert.Equal((int)EMClientSyncStatus.ClientSyncStatus_none, EventLog.Get(end, "Status"));
             Assert.NotNull(EventLog.Get(end, "ErrorXML"));
+
+            // With no sync running there is nothing to wait for.
+            Assert.True(Task.Run(() => sync.AbortSync()).Wait(5000));
+            Assert.Equal(2, log.OfType(EMSingleClickSyncEventType.ClientSyncEventType_aborted).Count);
         }
     }
 }
