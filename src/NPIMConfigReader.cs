@@ -13,7 +13,7 @@ namespace NClientSync
     /// </summary>
     internal class NPIMConfigReader
     {
-        private XmlDocument _document = new XmlDocument();
+        private XmlDocument _document;
         private XPathNavigator _navigator;
         /// <summary>
         /// Only these four categories are recognised; any other category name is dropped from the
