@@ -103,10 +103,10 @@ namespace NClientSync
                 // Every category of every application, so a type shared by two applications
                 // appears twice.
                 string expression = "task-summary/pim-app/category";
-                XPathNodeIterator appIterator = _navigator.Select(expression);
-                while (appIterator.MoveNext())
+                XPathNodeIterator categoryIterator = _navigator.Select(expression);
+                while (categoryIterator.MoveNext())
                 {
-                    string name = appIterator.Current.GetAttribute("name", "");
+                    string name = categoryIterator.Current.GetAttribute("name", "");
                     if (!String.IsNullOrEmpty(name))
                     {
                         string mimeType = GetMimeTypeFromCategoryName(name);
