@@ -415,7 +415,7 @@ namespace NClientSync
             NPIMTaskAccess access = GetTaskAccess(ignoreSelectDevice);
             if (null != access)
             {
-                uint hr = 0;
+                uint hr = HRESULT.S_OK;
                 string note = string.Empty;
                 try
                 {
